@@ -1,0 +1,81 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using DentalCADScannerControls;
+using DentalConfig;
+using DentalData;
+using DentalScanner;
+using solverenScanManager;
+
+namespace DentalCADScanHost
+{
+    /// <summary>
+    /// Stands for the CAD window: it holds the scene grid the scan window is placed over and a
+    /// navigation bar the scan manager puts its brightness control into.
+    /// </summary>
+    public class CadWindow : Window, ICADWindow
+    {
+        private readonly DockPanel _navigationBar = new DockPanel { Width = 220 };
+
+        public CadWindow()
+        {
+            Title = "CAD";
+            Width = 1200;
+            Height = 800;
+            NameScope.SetNameScope(this, new NameScope());
+            Grid sceneGrid = new Grid();
+            RegisterName("sceneGrid", sceneGrid);
+            DockPanel root = new DockPanel();
+            DockPanel.SetDock(_navigationBar, Dock.Left);
+            root.Children.Add(_navigationBar);
+            root.Children.Add(sceneGrid);
+            Content = root;
+        }
+
+        public UIElement CreateToolsButton() { return new Button { Content = "Tools" }; }
+
+        public UIElement CreateDefaultViewButtons() { return new Button { Content = "Default view" }; }
+
+        public void SetNavigationBarContent(UIElement content)
+        {
+            _navigationBar.Children.Clear();
+            _navigationBar.Children.Add(content);
+        }
+
+        public void RestoreNavigationBarContent()
+        {
+            _navigationBar.Children.Clear();
+        }
+    }
+
+    public static class Program
+    {
+        /// <summary>
+        /// DentalCADScanHost [treatment.xml] [--scanner=NAME]
+        /// </summary>
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            string scannerArgument = args.FirstOrDefault(a => a.StartsWith("--scanner="));
+            string scannerName = scannerArgument == null ? DentalScannerBase.StandInScannerName : scannerArgument.Substring("--scanner=".Length);
+            string treatmentFile = args.FirstOrDefault(a => !a.StartsWith("--"));
+
+            Application app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
+            CadWindow cadWindow = new CadWindow();
+            app.MainWindow = cadWindow;
+            cadWindow.Show();
+
+            DentalCADScanWindow scanWindow = new DentalCADScanWindow { Owner = cadWindow, Width = 360, Height = 640 };
+            ScannerManager scanManager = scanWindow;
+            scanManager.CADWindow = cadWindow;
+            scanManager.ScannerArguments = new object[] { new Scene(), scannerName };
+            scanManager.ScanFinished += (projectName, success, errors, option) =>
+                Console.WriteLine("ScanFinished: " + projectName + " success=" + success + " errors=" + errors + " option=" + option);
+            scanWindow.Show();
+            if (treatmentFile != null)
+                scanManager.LoadProject(treatmentFile);
+            app.Run();
+        }
+    }
+}
