@@ -285,7 +285,7 @@ namespace DentalCADScannerControls
             catch (Exception ex)
             {
                 string text = ConfigBase.Translation.StringFormat("ScanManager.CameraAjustmentModeSwitchFailed", arg.cameraMode, ex.GetExceptionMessageIncludingInnerExceptions());
-                ExoMessageBox.Show(text);
+                SolverenMessageBox.Show(text);
                 // When the switch fails, the previously selected button is checked again;
                 // _currCameraMode keeps its old value.
                 if (_cameraModeButtonMapping.ContainsKey(prevMode))

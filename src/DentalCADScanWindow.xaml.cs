@@ -3,7 +3,6 @@ using DentalConfig;
 using DentalConfig.Utils;
 using DentalCADScannerControls.Utils;
 using DentalGUIHelper;
-using DentalProcessorControls.Utils;
 using DentalScanner;
 using solverenScanManager;
 using solverenScanManager.Model;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using exoScanManager;
+using solverenScanManager;
 using DentalData;
 using DentalCADScannerControls.Model;
 using DentalScanner;

@@ -1,8 +1,8 @@
 using DentalConfig;
 using DentalCADScannerControls.Model;
 using DentalCADScannerControls.Utils;
-using exoScanManager;
-using exoScanManager.Model;
+using solverenScanManager;
+using solverenScanManager.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;

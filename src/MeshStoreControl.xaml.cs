@@ -1,13 +1,13 @@
 using DentalConfig;
 using DentalCADScannerControls.Model;
-using exoScanManager;
+using solverenScanManager;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DentalCADScannerControls.Utils;
 using DentalScanner;
-using exoScanManager.Model;
+using solverenScanManager.Model;
 using System.Diagnostics;
 using DentalBaseDotNet;
 using DentalConfig.ScanManager;
@@ -76,7 +76,7 @@ namespace DentalCADScannerControls
             var toStore = CapturedScanParts.FirstOrDefault(e => e.PartType == ScanPartType.ForStoring);
             if (toStore == null)
             {
-                ExoMessageBox.Show("Nothing to store to file");
+                SolverenMessageBox.Show("Nothing to store to file");
                 OnScanStepFailed(null);
                 return;
             }

@@ -9,6 +9,7 @@ using DentalCADScannerControls.Model;
 using DentalConfig;
 using DentalConfig.Utils;
 using DentalScanner;
+using solverenScanManager.Model;
 
 namespace DentalCADScannerControls
 {

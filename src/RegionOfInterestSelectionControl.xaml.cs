@@ -5,7 +5,6 @@ using DentalBaseDotNet;
 using DentalCADScannerControls.Model;
 using DentalCADScannerControls.Utils;
 using DentalConfig;
-using DentalData.ScanModel;
 using DentalScanner;
 using solverenScanManager.Model;
 

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using DentalBaseDotNet;
 using DentalConfig;
-using DentalConfigControl;
 using DentalScanner;
 using solverenScanManager;
 using solverenScanManager.Model;
@@ -281,6 +280,10 @@ namespace DentalCADScannerControls
             return newValue;
         }
         private const string ScanLowerJawOnTransferPlateOptionConfigString = "ScanManagerLastScanLowerJawOnTransferPlateOption";
+        private void SaveScanLowerJawOnTransferPlateOptionToConfig(bool newValue)
+        {
+            Setting.WriteUserConfigFile(ConfigBase.ApplicationSettings.UserSettingsFileFullName, "ApplicationSettingsProviderCAD", ScanLowerJawOnTransferPlateOptionConfigString, newValue);
+        }
         #endregion
 
         #region Scan prepared teeth on single die models option
@@ -345,6 +348,10 @@ namespace DentalCADScannerControls
             return newValue;
         }
         private const string ScanPrepOnMultiDieOptionConfigString = "ScanManagerLastScanPrepOnMultiDieOption";
+        private void SaveScanPrepOnMultiDieOptionToConfig(bool newValue)
+        {
+            Setting.WriteUserConfigFile(ConfigBase.ApplicationSettings.UserSettingsFileFullName, "ApplicationSettingsProviderCAD", ScanPrepOnMultiDieOptionConfigString, newValue);
+        }
         #endregion
 
         #region Scan waxup from both via option
@@ -397,6 +404,10 @@ namespace DentalCADScannerControls
             return newValue;
         }
         private const string ScanWaxupBothWayOptionConfigString = "ScanManagerLastScanWaxupBothWayOption";
+        private void SaveScanWaxupBothWayOptionToConfig(bool newValue)
+        {
+            Setting.WriteUserConfigFile(ConfigBase.ApplicationSettings.UserSettingsFileFullName, "ApplicationSettingsProviderCAD", ScanWaxupBothWayOptionConfigString, newValue);
+        }
         #endregion
 
         #region Articulation options
@@ -533,6 +544,14 @@ namespace DentalCADScannerControls
                     newValue = (ArticulationOption)Enum.Parse(typeof(ArticulationOption), (string)value);
             }
             return newValue;
+        }
+
+        /// <summary>
+        /// Stored as the enum name, which LoadArticulationOptionFromConfig parses back.
+        /// </summary>
+        private void SaveArticulationOptionToConfig(ArticulationOption option)
+        {
+            Setting.WriteUserConfigFile(ConfigBase.ApplicationSettings.UserSettingsFileFullName, "ApplicationSettingsProviderCAD", ArticulationOptionConfigString, option.ToString());
         }
         #endregion
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Collections.Generic;
 using DentalBaseDotNet;
 using DentalConfig;
-using DentalConfig.Config;
 using DentalConfig.ScanManager;
 using DentalConfig.Utils;
 using DentalScanner;

@@ -25,7 +25,6 @@ namespace DentalCADScannerControls
     {
         private readonly CalibrationWizardManager _calibrationManager;
         private readonly Dictionary<ExtendedScanDefinition, ScanPartCollection> _capturedParts = new Dictionary<ExtendedScanDefinition, ScanPartCollection>();
-        private readonly List<IScanStepControl> _finishedSteps = new List<IScanStepControl>();
         private DentalScannerBase _scanner;
         private Scene _scene;
         private Treatment _treatment;
@@ -153,7 +152,7 @@ namespace DentalCADScannerControls
                     step.Reject();
                 step.Dispose();
             }
-            EndDefinition();
+            EndDefinition(false);
             foreach (ScanPartCollection parts in _capturedParts.Values)
                 parts.HideAll();
             _capturedParts.Clear();
@@ -321,7 +320,7 @@ namespace DentalCADScannerControls
                 IScanStepControl step = DetachCurrentStep();
                 step.Reject();
                 step.Dispose();
-                EndDefinition();
+                EndDefinition(false);
             }
             else if (SleepModeRequested != null)
                 SleepModeRequested(true);
@@ -438,7 +437,7 @@ namespace DentalCADScannerControls
 
         private void Step_ScanStepFinished()
         {
-            _finishedSteps.Add(DetachCurrentStep());
+            DetachCurrentStep();
             if (_stepIndex + 1 < _steps.Count)
             {
                 _stepIndex++;
@@ -447,7 +446,7 @@ namespace DentalCADScannerControls
             }
 
             // The definition is scanned: the next one is selected, or the wizard has finished.
-            EndDefinition();
+            EndDefinition(true);
             scanDefinitionSelector.UpdateScanDefinitionList(Selector.ScanDefinitionList, null);
             if (Selector.HasNext)
                 Selector.SelectNext();
@@ -467,8 +466,7 @@ namespace DentalCADScannerControls
             if (ex != null && !(ex is ScannerUserCancelException))
                 MultiMessageBox.Show(ex.GetExceptionMessageIncludingInnerExceptions(), "Ok");
             step.Dispose();
-            _capturedParts[_currentDefinition].HideAll();
-            EndDefinition();
+            EndDefinition(false);
         }
 
         private void Step_ScanStepWritesViewerObject(ViewerObject vo, string fileName, IScanStepControl sender)
@@ -478,13 +476,13 @@ namespace DentalCADScannerControls
         }
 
         /// <summary>
-        /// Disposes the steps of the definition and brings the definition list back.
+        /// Brings the definition list back. The parts of a definition that was not scanned to the
+        /// end are hidden; the finished steps keep their data, which the stored parts show.
         /// </summary>
-        private void EndDefinition()
+        private void EndDefinition(bool scanned)
         {
-            foreach (IScanStepControl step in _finishedSteps)
-                step.Dispose();
-            _finishedSteps.Clear();
+            if (!scanned && _currentDefinition != null)
+                _capturedParts[_currentDefinition].HideAll();
             _currentDefinition = null;
             controlHost.Children.Clear();
             ScannerUserSettings.IsUserInputEnabled = true;

@@ -7,10 +7,7 @@ using DentalConfig;
 using DentalConfig.ScanManager;
 using DentalConfig.Utils;
 using DentalGUIHelper;
-using DentalHelperLib.GUI.Values;
-using DentalHelperLib.GUI.Values.Interfaces;
 using DentalScanner;
-using DentalScanner.Utils;
 using solverenScanManager.Model;
 using System.Windows.Threading;
 

@@ -3,19 +3,11 @@ namespace DentalCADScannerControls
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
-using DentalConfig.Interfaces;
-using DentalData.Interfaces;
 using DentalBaseDotNet;
 using DentalConfig;
-using DentalBaseDotNet.Settings;
 using DentalData;
 using DentalScanner;
-using DentalScanner.Interfaces;
-using DentalCADScannerControls.Interfaces;
-using DentalCADScannerControls.Extensions;
 using solverenScanManager.Model;
-using solverenScanManager.Controls;
-using LORROLIO.Utils;
 
 
     /// <summary>

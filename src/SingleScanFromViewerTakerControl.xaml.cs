@@ -11,18 +11,12 @@ using System.Linq;
 using System.Windows.Threading;
 using System.Drawing;
 using DentalData;
-using DentalData.Interfaces;
 using DentalCADScannerControls;
-using DentalConfig.Interfaces;
 using DentalScanner;
 using DentalBaseDotNet;
 using DentalConfig;
 using System.Windows.Media.Media3D;
-using DentalScanner.Interfaces;
-using DentalCADScannerControls.Extensions;
 using solverenScanManager.Model;
-using solverenScanManager.Controls;
-using solverenScanManager.Converters;
 using System.Xml.Serialization;
 using Path = System.IO.Path;
 using Color = System.Drawing.Color;
@@ -30,9 +24,7 @@ using System.Windows.Controls.Primitives;
 using DentalCADScannerControls.Model;
 using DentalCADScannerControls.Utils;
 using DentalGUIHelper;
-using LORROLIO.DentalHelperLib;
 
-using LORROLIO.Utils;
 
 
     /// <summary>
