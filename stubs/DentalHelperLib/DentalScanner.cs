@@ -98,7 +98,7 @@ namespace DentalScanner
     {
         public const string PolygonSelectionMarkerOnViewerObject = "PolygonSelection";
         public const string StandInScannerName = "StandInDesktopScanner";
-        public const int GridSize = 8;
+        private const int GridSize = 8;
         public static readonly string[] KnownScannerNames = { StandInScannerName };
 
         private ExtendedScanDefinition _lastDefinition;

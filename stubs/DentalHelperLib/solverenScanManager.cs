@@ -44,12 +44,12 @@ namespace solverenScanManager
     {
         public bool WasRenamed { get; set; }
         public string OriginalFilename { get; set; }
-        public string RenamedFilename { get; set; }
 
+        /// <summary>
+        /// The stand-in renames no scans, so there is no file to move back.
+        /// </summary>
         public void UndoRename()
         {
-            if (WasRenamed && File.Exists(RenamedFilename))
-                File.Move(RenamedFilename, OriginalFilename, true);
             WasRenamed = false;
         }
     }

@@ -20,9 +20,8 @@ namespace WPFToothSelectionControlv2
     public class ToothItem
     {
         private readonly ToothSelectionControl _owner;
-        internal ToothItem(ToothSelectionControl owner, int number) { _owner = owner; Number = number; }
+        internal ToothItem(ToothSelectionControl owner) { _owner = owner; }
 
-        public int Number { get; private set; }
         private string _colorKey;
         public string ColorKey
         {
@@ -48,7 +47,7 @@ namespace WPFToothSelectionControlv2
             root.Children.Add(_legendPanel);
             Content = root;
             foreach (int n in Upper.Concat(Lower))
-                _teeth[n.ToString()] = new ToothItem(this, n);
+                _teeth[n.ToString()] = new ToothItem(this);
             Rebuild();
         }
 
