@@ -4,88 +4,46 @@ using DentalBaseDotNet;
 using DentalCADScannerControls.Model;
 using DentalCADScannerControls.Utils;
 using DentalConfig;
-using DentalScanner;
 using solverenScanManager;
 using solverenScanManager.Model;
 using Xunit;
 
 namespace DentalCADScannerControls.Tests
 {
+    // The scanner stand-in holds a WPF Dispatcher, so these tests pass no scanner: they read what is written on the meshes.
     public class ImplantServicesTests
     {
-        private static ViewerObject Mesh(double x)
-        {
-            ViewerObject vo = new ViewerObject(null);
-            vo.Vertices.Add(new Vec3(x, 0, 0));
-            vo.Vertices.Add(new Vec3(x + 2, 2, 2));
-            return vo;
-        }
-
         private static ExtendedScanDefinition ImplantDefinition(params int[] teeth)
         {
             return new ExtendedScanDefinition(ScanDataType.Implant, ScanType.ImplantScanWithPositionScan,
                 teeth.Select(n => new Tooth { Number = n, Kind = ScanDataType.Implant }).ToList(), true, "job-UpperJaw-Implant");
         }
 
-        private static DentalScannerBase Scanner(bool implantReference, bool implantPosition)
-        {
-            DentalScannerBase scanner = DentalScannerBase.CreateDentalScannerInstance(DentalScannerBase.StandInScannerName);
-            scanner.IsImplantReferenceScanner = implantReference;
-            scanner.IsImplantPositionScanner = implantPosition;
-            return scanner;
-        }
-
         [Fact]
-        public void LinkedReferencesAreFoundAgainWithTheirTeethOnTheStoringPart()
+        public void ReferencesLinkedToTeethComeBackWithTheirTeethUntilCleared()
         {
             ExtendedScanDefinition definition = ImplantDefinition(14, 16);
-            DentalScannerBase scanner = Scanner(true, false);
-            List<ViewerObject> meshes = new List<ViewerObject> { Mesh(0), Mesh(10) };
-            ScanPartCollection parts = new ScanPartCollection();
-            parts.Add(new ScanPart(meshes, ScanPartType.ForHoleClosing));
+            ViewerObject target = new ViewerObject(null);
+            ScanPart part = new ScanPart(new List<ViewerObject> { target, new ViewerObject(null) }, ScanPartType.ForStoring);
 
-            // What the linker step does: detect, link each reference to a tooth, write, add ForStoring.
-            List<ImplantReference> detected = ImplantServices.TryGetCylinderDataFromScanDef(definition, scanner, parts.Tail);
-            Assert.Equal(2, detected.Count);
-            Assert.Null(parts.Tail.GetLastContaingScanAbutments());
-            ViewerObject target = meshes[0];
-            ImplantServices.ClearCylinderData(target);
-            ImplantServices.WriteScanAbutmentDataToViewerObject(target, 16, detected[0]);
-            ImplantServices.WriteScanAbutmentDataToViewerObject(target, 14, detected[1]);
-            parts.Add(new ScanPart(parts.Tail.MeshData, ScanPartType.ForStoring));
+            ImplantServices.WriteScanAbutmentDataToViewerObject(target, 16, new ImplantReference { Position = new Vec3(1, 2, 3) });
+            ImplantServices.WriteScanAbutmentDataToViewerObject(target, 14, new ImplantReference { Position = new Vec3(7, 8, 9) });
 
-            // What the store step then finds.
-            ScanPart toStore = parts.First(p => p.PartType == ScanPartType.ForStoring);
-            Assert.Same(target, toStore.GetLastContaingScanAbutments());
-            List<ImplantReference> stored = ImplantServices.TryGetCylinderDataFromScanDef(definition, scanner, toStore);
+            List<ImplantReference> stored = ImplantServices.TryGetCylinderDataFromScanDef(definition, null, part);
             Assert.Equal(new[] { 16, 14 }, stored.Select(ir => ir.ToothNumber));
-            Assert.Equal(detected[1].Position.x, stored[1].Position.x);
-            Assert.Equal(new[] { 16, 14 }, ImplantServices.TryGetImplantPositionsFromScanDef(definition, scanner, toStore).Select(ip => ip.ToothNumber));
+            Assert.Equal(7, stored[1].Position.x);
+            Assert.Equal(new[] { 16, 14 }, ImplantServices.TryGetImplantPositionsFromScanDef(definition, null, part).Select(ip => ip.ToothNumber));
 
             ImplantServices.ClearCylinderData(target);
             Assert.Empty(ImplantServices.ReadCylinderData(target));
-        }
-
-        [Fact]
-        public void OnlyTheMatchingScannerKindDetectsWhatIsNotWrittenYet()
-        {
-            ExtendedScanDefinition definition = ImplantDefinition(24, 25);
-            ScanPart part = new ScanPart(new List<ViewerObject> { Mesh(0), Mesh(5), Mesh(9) }, ScanPartType.ForStoring);
-
-            Assert.Empty(ImplantServices.TryGetCylinderDataFromScanDef(definition, Scanner(false, true), part));
-            Assert.Empty(ImplantServices.TryGetImplantPositionsFromScanDef(definition, Scanner(true, false), part));
-
-            // Three detected positions, two teeth: paired in order, the surplus left out.
-            List<ImplantPositionWithTooth> positions = ImplantServices.TryGetImplantPositionsFromScanDef(definition, Scanner(false, true), part);
-            Assert.Equal(new[] { 24, 25 }, positions.Select(p => p.ToothNumber));
+            Assert.Empty(ImplantServices.TryGetCylinderDataFromScanDef(definition, null, part));
         }
 
         [Fact]
         public void NoPartGivesEmptyLists()
         {
-            DentalScannerBase scanner = Scanner(true, true);
-            Assert.Empty(ImplantServices.TryGetCylinderDataFromScanDef(ImplantDefinition(11), scanner, null));
-            Assert.Empty(ImplantServices.TryGetImplantPositionsFromScanDef(ImplantDefinition(11), scanner, null));
+            Assert.Empty(ImplantServices.TryGetCylinderDataFromScanDef(ImplantDefinition(11), null, null));
+            Assert.Empty(ImplantServices.TryGetImplantPositionsFromScanDef(ImplantDefinition(11), null, null));
         }
     }
 }

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using DentalBaseDotNet;
 using DentalCADScannerControls.Model;
+using DentalCADScannerControls.Utils;
+using DentalConfig;
 using Xunit;
 
 namespace DentalCADScannerControls.Tests
@@ -66,6 +68,18 @@ namespace DentalCADScannerControls.Tests
 
             part.Dispose();
             Assert.All(part.MeshData, vo => Assert.True(vo.IsDisposed));
+        }
+    
+        [Fact]
+        public void TheLastMeshWithCylinderDataHoldsThePartsScanAbutments()
+        {
+            List<ViewerObject> meshes = new List<ViewerObject> { Mesh(1), Mesh(1), Mesh(1) };
+            ScanPart part = new ScanPart(meshes, ScanPartType.ForStoring);
+            Assert.Null(part.GetLastContaingScanAbutments());
+
+            ImplantServices.WriteScanAbutmentDataToViewerObject(meshes[0], 21, new ImplantReference());
+            ImplantServices.WriteScanAbutmentDataToViewerObject(meshes[1], 22, new ImplantReference());
+            Assert.Same(meshes[1], part.GetLastContaingScanAbutments());
         }
     }
 }
