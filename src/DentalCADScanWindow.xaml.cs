@@ -441,6 +441,7 @@ namespace DentalCADScannerControls {
             // The wizard gets the scanner only after the scanner's version and initialisation
             // checks have passed, so it is never handed a half-built instance.
             ScanWizard.SetScanner(Scanner);
+            standByControl.Scanner = Scanner;
 
             //3.7, On Startup. Assumption: In single instance mode, we may only call once.
             if (ConfigBase.ApplicationSettings.ScanManagerIntraOralOnly && !Scanner.IsIntraOralScanner) {
@@ -785,6 +786,7 @@ namespace DentalCADScannerControls {
                     }
 
                     ScanWizard.SetScanner(Scanner);
+                    standByControl.Scanner = Scanner;
 
                     this.UpdateBackgroundImage();
                 }

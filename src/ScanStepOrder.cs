@@ -46,5 +46,14 @@ namespace DentalCADScannerControls
             steps.Add(ScanWizardStep.Storing);
             return steps;
         }
+
+        /// <summary>
+        /// The index of the step after the finished one: scanning again when the finished step
+        /// removed the part it edited to continue scanning, else the next in order.
+        /// </summary>
+        public static int NextStepIndex(List<ScanWizardStep> steps, int finished, bool editedPartRemoved)
+        {
+            return editedPartRemoved ? steps.IndexOf(ScanWizardStep.ScanTaking) : finished + 1;
+        }
     }
 }

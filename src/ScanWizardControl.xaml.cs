@@ -34,6 +34,7 @@ namespace DentalCADScannerControls
         private List<ScanWizardStep> _steps;
         private int _stepIndex;
         private IScanStepControl _currentStep;
+        private ScanPart _editedPart;
         private bool _userMightHaveTiltedAxes;
         private bool _useAllSpace;
         private bool _presenterShown;
@@ -98,6 +99,11 @@ namespace DentalCADScannerControls
         public bool StartWizard(Treatment treatment, DateTime? lastModificationDate, out string errorMessage)
         {
             errorMessage = null;
+            if (_scanner == null)
+            {
+                errorMessage = ConfigBase.Translation["ScannerInializationFailed"];
+                return false;
+            }
             ApplicationSettingsProviderCAD settings = ConfigBase.ApplicationSettings;
             Selector.Scanner = _scanner;
             Selector.ScanManagerUseTransferPlateForArtiOptionAvail = settings.ScanManagerUseTransferPlateForArtiOptionAvail;
@@ -127,14 +133,15 @@ namespace DentalCADScannerControls
             {
                 _calibrationRunning = true;
                 IsNextButtonEnabled = false;
+                scanDefinitionSelector.IsEnabled = false;
                 _calibrationManager.RunWizard();
             }
             return true;
         }
 
         /// <summary>
-        /// Rejects a running step or calibration where it allows going back, disposes it, hides
-        /// the captured parts and unloads the treatment.
+        /// Rejects a running step or calibration where it allows going back, stops a running scan,
+        /// disposes the step, hides the captured parts and unloads the treatment.
         /// </summary>
         public void StopWizard()
         {
@@ -150,6 +157,8 @@ namespace DentalCADScannerControls
                 IScanStepControl step = DetachCurrentStep();
                 if (IsBackButtonEnabled)
                     step.Reject();
+                if (_scanner != null && !_scanner.IsStopped)
+                    _scanner.StopScan();
                 step.Dispose();
             }
             EndDefinition(false);
@@ -332,6 +341,7 @@ namespace DentalCADScannerControls
         {
             if (definition == null || _scanner == null)
                 return;
+            _scanner.DiscardScan();
             ScanPartCollection old;
             if (_capturedParts.TryGetValue(definition, out old))
                 old.HideAll();
@@ -385,6 +395,7 @@ namespace DentalCADScannerControls
                     step = new MeshStoreControl();
                     break;
                 default:
+                    _editedPart = parts.Tail;
                     step = new ScanDataEditProcessorControl();
                     break;
             }
@@ -410,6 +421,7 @@ namespace DentalCADScannerControls
             _currentStep = step;
             controlHost.Children.Clear();
             controlHost.Children.Add(step);
+            scanDefinitionSelector.IsEnabled = false;
             ScannerUserSettings.IsUserInputEnabled = false;
             try
             {
@@ -435,12 +447,18 @@ namespace DentalCADScannerControls
             return step;
         }
 
+        /// <summary>
+        /// The next step follows; an editing step that removed the part it edited (continue
+        /// scanning) is followed by scanning again.
+        /// </summary>
         private void Step_ScanStepFinished()
         {
             DetachCurrentStep();
-            if (_stepIndex + 1 < _steps.Count)
+            bool editedPartRemoved = _editedPart != null && !_capturedParts[_currentDefinition].Contains(_editedPart);
+            _editedPart = null;
+            _stepIndex = ScanStepOrder.NextStepIndex(_steps, _stepIndex, editedPartRemoved);
+            if (_stepIndex < _steps.Count)
             {
-                _stepIndex++;
                 RunStep(_steps[_stepIndex]);
                 return;
             }
@@ -484,6 +502,7 @@ namespace DentalCADScannerControls
             if (!scanned && _currentDefinition != null)
                 _capturedParts[_currentDefinition].HideAll();
             _currentDefinition = null;
+            _editedPart = null;
             controlHost.Children.Clear();
             ScannerUserSettings.IsUserInputEnabled = true;
             ShowDefinitionList();
@@ -491,6 +510,7 @@ namespace DentalCADScannerControls
 
         private void ShowDefinitionList()
         {
+            scanDefinitionSelector.IsEnabled = true;
             UseAllSpace = false;
             RestoreViewAfterEnforceImageInDefPresenter();
             IsBackButtonEnabled = true;

@@ -22,12 +22,13 @@ namespace DentalCADScannerControls.Utils
 
         /// <summary>
         /// The cylinder data written on the part's meshes; when there is none yet and the scanner
-        /// is an implant-reference scanner, what the scanner detects in those meshes.
+        /// is an implant-reference or implant-position scanner, what the scanner detects in those
+        /// meshes.
         /// </summary>
         public static List<ImplantReference> TryGetCylinderDataFromScanDef(ExtendedScanDefinition scanDefinition, DentalScannerBase scanner, ScanPart part)
         {
             List<ImplantReference> result = ReadCylinderData(part);
-            if (result.Count == 0 && part != null && part.MeshData != null && scanner != null && scanner.IsImplantReferenceScanner)
+            if (result.Count == 0 && part != null && part.MeshData != null && scanner != null && (scanner.IsImplantReferenceScanner || scanner.IsImplantPositionScanner))
                 result.AddRange(scanner.DetectScanAbutments(part.MeshData));
             return result;
         }

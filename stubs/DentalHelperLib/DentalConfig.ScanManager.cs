@@ -88,7 +88,8 @@ namespace DentalConfig.ScanManager
     }
 
     /// <summary>
-    /// Builds the scan definitions of a treatment. Per jaw: the prep teeth as one multi-die scan
+    /// Builds the scan definitions of a treatment. Per jaw: each prep tooth marked for contact
+    /// points as a contact point scan of its own; the other prep teeth as one multi-die scan
     /// (multi-die treatments, or when chosen) or one die scan each; the wax-up teeth, and when
     /// chosen also mounted; the implant teeth. A jaw without tooth jobs is scanned as antagonist;
     /// with an articulator, an upper-jaw registration unless the lower jaw is scanned on the
@@ -108,7 +109,8 @@ namespace DentalConfig.ScanManager
             {
                 List<Tooth> jawTeeth = upper ? treatment.TeethInUpperJaw : treatment.TeethInLowerJaw;
                 string jaw = baseName + "-" + (upper ? DentalProjectNaming.UpperJawMarker : DentalProjectNaming.LowerJawMarker);
-                List<Tooth> preps = jawTeeth.Where(t => t.Kind == ScanDataType.Prep).ToList();
+                list.AddRange(jawTeeth.Where(t => t.Kind == ScanDataType.Prep && t.ContactPoints).Select(t => new ExtendedScanDefinition(ScanDataType.Prep, ScanType.ContactPoint, new List<Tooth> { t }, upper, jaw + "-ContactPoint" + t.Number)));
+                List<Tooth> preps = jawTeeth.Where(t => t.Kind == ScanDataType.Prep && !t.ContactPoints).ToList();
                 if (preps.Count > 0 && (scanPrepOnMultiDie || treatment.IsMultiDieTreatment))
                     list.Add(new ExtendedScanDefinition(ScanDataType.Prep, ScanType.ScanMultiDiePrep, preps, upper, jaw + "-MultiDie"));
                 else

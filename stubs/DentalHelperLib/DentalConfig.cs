@@ -26,14 +26,16 @@ namespace DentalConfig
 
     /// <summary>
     /// The application settings, reached as ConfigBase.ApplicationSettings and as
-    /// DentalData.Config.ApplicationSettings.
+    /// DentalData.Config.ApplicationSettings. The defaults offer what the scan manager offers:
+    /// auto-connect, the scan options, every articulation option, the contact point step and a
+    /// multi-die plug-in.
     /// </summary>
     public class ApplicationSettingsProviderCAD
     {
         public string AppDir { get; set; } = AppContext.BaseDirectory;
         public string UserSettingsFileFullName { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DentalCADScanner", "user.config");
         public string VendorProductName { get; set; } = "DentalCAD Scanner";
-        public string MultiDiePluginName { get; set; }
+        public string MultiDiePluginName { get; set; } = "StandInMultiDie";
         public string ScanManagerCurrentlyLoadedTreatmentPath { get; set; }
         public bool AutoStyleTextBlock { get; set; }
         public bool IsSingleInstanceModeActivated { get; set; }
@@ -48,16 +50,16 @@ namespace DentalConfig
         public bool MeshEditPolygonSelectionCloseHolesByCurvature { get; set; }
         public bool ScanManagerAllowScanAgainAutomatically { get; set; }
         public bool ScanManagerAutoRun { get; set; }
-        public bool ScanManagerContactPointScanningStepEnabled { get; set; }
+        public bool ScanManagerContactPointScanningStepEnabled { get; set; } = true;
         public bool ScanManagerIntraOralOnly { get; set; }
-        public bool ScanManagerIsAutoConnectEnabled { get; set; }
+        public bool ScanManagerIsAutoConnectEnabled { get; set; } = true;
         public bool ScanManagerKeepUseSingleScanColoringAfterScanning { get; set; }
         public bool ScanManagerNoTransparancy { get; set; }
         public bool ScanManagerScanPrepOnMultiDieMixUpperWithLowerJawPreps { get; set; }
-        public bool ScanManagerScanPrepOnMultiDieOptionAvail { get; set; }
-        public bool ScanManagerScanWaxupBothWayOptionAvail { get; set; }
-        public bool ScanManagerUseTransferPlateForArtiOptionAvail { get; set; }
-        public ArticulationOptionCollection ScanManagerArticulatorOptionsAvail { get; set; } = new ArticulationOptionCollection();
+        public bool ScanManagerScanPrepOnMultiDieOptionAvail { get; set; } = true;
+        public bool ScanManagerScanWaxupBothWayOptionAvail { get; set; } = true;
+        public bool ScanManagerUseTransferPlateForArtiOptionAvail { get; set; } = true;
+        public ArticulationOptionCollection ScanManagerArticulatorOptionsAvail { get; set; } = new ArticulationOptionCollection { ArticulationOption.ArticulatorWithPlatform, ArticulationOption.CentricBuildUpp, ArticulationOption.CentricBuildLow };
         public bool ScanManagerUseRecordedScanDataForScanning { get; set; }
         public bool ScanManagerUseSingleScanColoring { get; set; }
         public bool ScanManagerUseUnfinishedFileNames { get; set; }
@@ -213,6 +215,7 @@ namespace DentalConfig
     /// <summary>
     /// Reads a treatment file:
     /// &lt;treatment antagonist="Model" multiDie="false"&gt;&lt;tooth number="11" kind="Prep"/&gt;...&lt;/treatment&gt;
+    /// A prep tooth may carry contactPoints="true".
     /// </summary>
     public static class TreatmentServices
     {
@@ -232,7 +235,8 @@ namespace DentalConfig
                 treatment.Teeth.Add(new Tooth
                 {
                     Number = (int)tooth.Attribute("number"),
-                    Kind = (ScanDataType)Enum.Parse(typeof(ScanDataType), (string)tooth.Attribute("kind") ?? "Prep")
+                    Kind = (ScanDataType)Enum.Parse(typeof(ScanDataType), (string)tooth.Attribute("kind") ?? "Prep"),
+                    ContactPoints = (bool?)tooth.Attribute("contactPoints") ?? false
                 });
             }
             return treatment;
@@ -313,12 +317,12 @@ namespace DentalConfig
         public static TrayNotifier Instance { get; } = new TrayNotifier();
 
         /// <summary>
-        /// There is no tray icon in the stand-in: the main window is hidden.
+        /// There is no tray icon in the stand-in: the main window is minimised.
         /// </summary>
         public void HideApplicationToTray()
         {
             if (Application.Current != null && Application.Current.MainWindow != null)
-                Application.Current.MainWindow.Hide();
+                Application.Current.MainWindow.WindowState = WindowState.Minimized;
         }
     }
 
@@ -414,7 +418,8 @@ namespace DentalConfig
     }
 
     /// <summary>
-    /// The viewer's marker of a scan abutment. The viewer raises LeftMouseDown when it is clicked.
+    /// The viewer's marker of a scan abutment: on its scene while it lives. The viewer raises
+    /// LeftMouseDown when it is clicked.
     /// </summary>
     public class ImplantPositionMarker : IDisposable
     {
@@ -423,6 +428,8 @@ namespace DentalConfig
             Scene = scene;
             ImplantReference = ir;
             Color = color;
+            if (scene != null)
+                scene.Markers.Add(this);
         }
 
         public event LeftMouseDownHandler LeftMouseDown;
@@ -432,6 +439,19 @@ namespace DentalConfig
         public System.Drawing.Color Color { get; set; }
         public string Text { get; set; }
 
-        public void Dispose() { }
+        /// <summary>
+        /// The viewer's left click on the marker.
+        /// </summary>
+        public void ViewerClick()
+        {
+            if (LeftMouseDown != null)
+                LeftMouseDown(this);
+        }
+
+        public void Dispose()
+        {
+            if (Scene != null)
+                Scene.Markers.Remove(this);
+        }
     }
 }

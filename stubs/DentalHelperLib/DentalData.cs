@@ -1,6 +1,7 @@
 // Stand-in for the host's scene (the 3D viewer control) and its data settings (DentalData).
 // The scene renders nothing; it keeps what is set on it.
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using DentalBaseDotNet;
 
@@ -40,6 +41,7 @@ namespace DentalData
         public List<PolygonSelectionClick> PolygonSelectionClicks { get; } = new List<PolygonSelectionClick>();
         public List<string> TextMarkers { get; } = new List<string>();
         public List<ArrowObject> Arrows { get; } = new List<ArrowObject>();
+        public ObservableCollection<DentalConfig.ImplantPositionMarker> Markers { get; } = new ObservableCollection<DentalConfig.ImplantPositionMarker>();
         public System.Drawing.Bitmap UnderlayImage { get; private set; }
 
         public event PolygonSelectionModeDoneHandler OnPolygonSelectionModeDone;

@@ -99,12 +99,22 @@ namespace MultiDiePlugin.Common
     }
 
     /// <summary>
-    /// The handle of the multi-die plug-in; the stand-in loads no plug-in.
+    /// The handle of the multi-die plug-in: loaded when the settings name a plug-in. Its dies are
+    /// the FDI tooth numbers.
     /// </summary>
-    public class MultiDieHost
+    public class MultiDieHost : IMultiDie
     {
-        public bool IsMultiDieInstanceLoaded { get { return false; } }
+        public bool IsMultiDieInstanceLoaded { get { return !string.IsNullOrEmpty(MultiDiePluginName); } }
 
         public string MultiDiePluginName { get { return DentalConfig.ConfigBase.ApplicationSettings.MultiDiePluginName; } }
+
+        /// <summary>
+        /// The requested ids that are no FDI tooth number: quadrants 1-4 with teeth 1-8, and the
+        /// milk teeth, quadrants 5-8 with teeth 1-5.
+        /// </summary>
+        public IList<int> GetInvalidDieIds(List<int> requestedDieIds)
+        {
+            return requestedDieIds.FindAll(id => id / 10 < 1 || id / 10 > 8 || id % 10 < 1 || id % 10 > (id / 10 <= 4 ? 8 : 5));
+        }
     }
 }

@@ -1,6 +1,7 @@
-// Stand-in for the host's scanner plug-in layer and the scanner device (DentalScanner). The
-// stand-in scanner behaves like a desktop scanner: a scan yields a small grid of points of a
-// dome, meshing triangulates that grid. Events are raised on the GUI dispatcher the window sets.
+// Stand-in for the host's scanner plug-in layer and the scanner device (DentalScanner). Three
+// stand-in scanners, chosen by plug-in name: a desktop scanner, an intra-oral scanner and a
+// desktop implant scanner. A scan yields a small grid of points of a dome, meshing triangulates
+// that grid. Events are raised on the GUI dispatcher the window sets.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -98,10 +99,12 @@ namespace DentalScanner
     {
         public const string PolygonSelectionMarkerOnViewerObject = "PolygonSelection";
         public const string StandInScannerName = "StandInDesktopScanner";
+        public const string StandInIntraOralScannerName = "StandInIntraOralScanner";
+        public const string StandInImplantScannerName = "StandInImplantScanner";
         private const int GridSize = 8;
-        public static readonly string[] KnownScannerNames = { StandInScannerName };
+        public static readonly string[] KnownScannerNames = { StandInScannerName, StandInIntraOralScannerName, StandInImplantScannerName };
 
-        private ExtendedScanDefinition _lastDefinition;
+        private bool _isCameraPreviewActive;
 
         protected DentalScannerBase(string scannerName)
         {
@@ -109,11 +112,31 @@ namespace DentalScanner
         }
 
         /// <summary>
-        /// The stand-in scanner for a known plug-in name, else null.
+        /// The stand-in scanner for a known plug-in name, else null. The desktop scanner needs
+        /// calibration until it is calibrated and adjusts the model over its camera; the
+        /// intra-oral scanner needs a region of interest, scans contact points and goes on
+        /// scanning with edited data; the implant scanner detects scan abutments.
         /// </summary>
         public static DentalScannerBase CreateDentalScannerInstance(string scannerName)
         {
-            return KnownScannerNames.Contains(scannerName) ? new DentalScannerBase(scannerName) : null;
+            switch (scannerName)
+            {
+                case StandInScannerName:
+                    return new DentalScannerBase(scannerName) { NeedsCalibration = true, ScannerSupportsModelAdjustmentOverCamera = true };
+                case StandInIntraOralScannerName:
+                    return new DentalScannerBase(scannerName)
+                    {
+                        IsDesktopScanner = false,
+                        IsIntraOralScanner = true,
+                        IsRegionOfInterestSupportedAndRequired = true,
+                        IsContactPointScanningSupported = true,
+                        IsScanningWithEditedDataSupported = true
+                    };
+                case StandInImplantScannerName:
+                    return new DentalScannerBase(scannerName) { IsImplantReferenceScanner = true, IsImplantPositionScanner = true };
+                default:
+                    return null;
+            }
         }
 
         public static void CleanUpResources() { }
@@ -165,7 +188,21 @@ namespace DentalScanner
         public bool HasBrightness { get { return true; } }
         public bool IsAutomaticBrightnessAdjustmentSupported { get { return true; } }
         public bool IsCameraPreviewAvailable { get { return true; } }
-        public bool IsCameraPreviewActive { get; set; }
+
+        /// <summary>
+        /// A connected scanner that is not scanning is Previewing while the preview is on.
+        /// </summary>
+        public bool IsCameraPreviewActive
+        {
+            get { return _isCameraPreviewActive; }
+            set
+            {
+                _isCameraPreviewActive = value;
+                if (State == ScannerState.Connected || State == ScannerState.Previewing)
+                    SetState(IdleState);
+            }
+        }
+
         public int ActiveCamera { get; set; }
         public double Brightness { get; set; } = 0.5;
         public CameraMode CameraMode { get; set; }
@@ -184,7 +221,7 @@ namespace DentalScanner
         public void ConnectScanner()
         {
             IsScannerPresent = true;
-            SetState(ScannerState.Connected);
+            SetState(IdleState);
         }
 
         /// <summary>
@@ -197,9 +234,11 @@ namespace DentalScanner
         }
 
         /// <summary>
-        /// Starts a scan; it finishes later on the GUI dispatcher with a new raw point cloud. A
-        /// scan from a view angle, or a further scan, adds to the current raw models; any other
-        /// scan starts them anew.
+        /// Starts a scan, which adds a grid of points to the raw models later on the GUI
+        /// dispatcher; a preview starts them anew, DiscardScan empties them. The scan then
+        /// finishes, except on the intra-oral scanner, which goes on scanning until it is paused
+        /// or stopped; there only a preview and the extra scans (Infinite, from a view angle)
+        /// finish by themselves.
         /// </summary>
         public bool StartScan(DentalScanDescription description)
         {
@@ -207,21 +246,21 @@ namespace DentalScanner
                 return false;
             if (!IsScannerPresent)
                 ConnectScanner();
-            bool addToModel = description != null && (description.ScanType == ScanType.BookScanFromViewAngle || description.ScanType == ScanType.Infinite);
-            if (description != null && description.ScanDefinition != null)
-                addToModel |= description.ScanDefinition == _lastDefinition && description.ScanType != ScanType.Preview;
-            _lastDefinition = description == null ? null : description.ScanDefinition;
+            ScanType? type = description == null ? (ScanType?)null : description.ScanType;
+            bool finishes = !IsIntraOralScanner || type == ScanType.Preview || type == ScanType.Infinite || type == ScanType.BookScanFromViewAngle;
             SetState(ScannerState.Working);
             RunOnGui(() =>
             {
                 if (State != ScannerState.Working)
                     return;
-                if (!addToModel)
+                if (type == ScanType.Preview)
                     CurrentRawModels = new List<ViewerObject>();
                 RaiseProgress(0.5);
                 CurrentRawModels.Add(CreateGridScan(CurrentRawModels.Count));
                 RaiseProgress(1.0);
-                SetState(ScannerState.ScanIsAvailable);
+                if (!finishes)
+                    return;
+                SetState(AfterScanState);
                 if (DentalScannerScanFinished != null)
                     DentalScannerScanFinished(this, description);
             });
@@ -237,7 +276,7 @@ namespace DentalScanner
         {
             if (State != ScannerState.Working)
                 return false;
-            SetState(ScannerState.ScanIsAvailable);
+            SetState(AfterScanState);
             return true;
         }
 
@@ -249,7 +288,10 @@ namespace DentalScanner
         public void DiscardScan()
         {
             CurrentRawModels = new List<ViewerObject>();
-            SetState(IsScannerPresent ? ScannerState.NothingScannedInCurrentSession : ScannerState.Disconnected);
+            if (!IsScannerPresent)
+                SetState(ScannerState.Disconnected);
+            else
+                SetState(IsIntraOralScanner ? ScannerState.NothingScannedInCurrentSession : IdleState);
         }
 
         /// <summary>
@@ -285,12 +327,14 @@ namespace DentalScanner
         }
 
         /// <summary>
-        /// One scan abutment per mesh with points: at the centre of its bounds, along Z.
+        /// One scan abutment per scanned grid found in the meshes, also when meshing has merged
+        /// the grids: at the centre of the grid's points, along Z.
         /// </summary>
         public List<DentalConfig.ImplantReference> DetectScanAbutments(IList<ViewerObject> meshes)
         {
-            return meshes.Where(m => m != null && m.VertexCount > 0)
-                .Select(m => new DentalConfig.ImplantReference { Position = m.BoundingBox.Center, Axis = Vec3.AxisZ }).ToList();
+            return meshes.Where(m => m != null).SelectMany(m => m.Vertices)
+                .GroupBy(v => (int)Math.Floor((v.x + GridSize / 2.0) / GridSize)).OrderBy(g => g.Key)
+                .Select(g => new DentalConfig.ImplantReference { Position = new Vec3(g.Average(v => v.x), g.Average(v => v.y), g.Max(v => v.z)), Axis = Vec3.AxisZ }).ToList();
         }
 
         public CalibrationState Calibrate()
@@ -303,9 +347,14 @@ namespace DentalScanner
             return CalibrationState.DentalScannerCalibrationSucceeded;
         }
 
+        /// <summary>
+        /// The cut data becomes the raw model that further scans add to.
+        /// </summary>
         public void ApplyCutToPointCloud(ViewerObject vo)
         {
-            CurrentRawModels = new List<ViewerObject> { vo };
+            ViewerObject cut = new ViewerObject(ViewerForScannerRendering);
+            cut.Vertices.AddRange(vo.Vertices);
+            CurrentRawModels = new List<ViewerObject> { cut };
         }
 
         public void SetSelectionByPolygon(List<PolygonSelectionGroup> selectionGroups)
@@ -352,6 +401,16 @@ namespace DentalScanner
                     vo.Vertices.Add(new Vec3(x, y, 10.0 - 0.1 * ((x - index * GridSize) * (x - index * GridSize) + y * y)));
                 }
             return vo;
+        }
+
+        private ScannerState IdleState
+        {
+            get { return _isCameraPreviewActive ? ScannerState.Previewing : ScannerState.Connected; }
+        }
+
+        private ScannerState AfterScanState
+        {
+            get { return IsIntraOralScanner ? ScannerState.ScanIsAvailable : IdleState; }
         }
 
         private void SetState(ScannerState state)

@@ -152,6 +152,7 @@ namespace solverenScanManager.Model
     {
         public int Number { get; set; }
         public ScanDataType Kind { get; set; }
+        public bool ContactPoints { get; set; }
         public bool IsUpperJaw { get { return Number / 10 % 4 == 1 || Number / 10 % 4 == 2; } }
     }
 

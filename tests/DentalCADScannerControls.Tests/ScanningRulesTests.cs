@@ -25,6 +25,15 @@ namespace DentalCADScannerControls.Tests
         }
 
         [Fact]
+        public void ContinueScanningAfterCuttingScansAgainAndAnAppliedCutGoesOn()
+        {
+            List<ScanWizardStep> steps = ScanStepOrder.StepsOf(true, false, false, false, false);
+            int cutting = steps.IndexOf(Cutting);
+            Assert.Equal(steps.IndexOf(ScanTaking), ScanStepOrder.NextStepIndex(steps, cutting, true));
+            Assert.Equal(steps.IndexOf(Meshing), ScanStepOrder.NextStepIndex(steps, cutting, false));
+        }
+
+        [Fact]
         public void TheScanDescriptionCarriesTheDefinitionAndThePreviewIsAPreviewScan()
         {
             List<Tooth> teeth = new List<Tooth> { new Tooth { Number = 36 } };
