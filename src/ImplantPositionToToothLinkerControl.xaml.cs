@@ -44,6 +44,14 @@ namespace DentalCADScannerControls
                 _implant2ToothList.Add(ir, toothNumber);
             }
 
+            /// <summary>
+            /// Drops the implant's link, so its tooth falls back to unlinked.
+            /// </summary>
+            public void Unlink(ImplantReference ir)
+            {
+                _implant2ToothList.Remove(ir);
+            }
+
             public bool IsToothLinked(int toothNumber)
             {
                 return _implant2ToothList.ContainsValue(toothNumber);
@@ -305,6 +313,10 @@ namespace DentalCADScannerControls
             {
                 _helperObjects[ir].Color = ConfigBase.ColorParams.GetColor(IR_TOLINK);
                 _helperObjects[ir].Text = "";
+                if (ir != marker.ImplantReference)
+                {
+                    _linker.Unlink(ir);
+                }
             }
            
             ImplantReference irNew = marker.ImplantReference;
@@ -327,6 +339,7 @@ namespace DentalCADScannerControls
             }
             else
             {
+                WizardControlsHost.IsNextButtonEnabled = false;
                 tsc_ToothClicked(new ToothEventArgs(next.Value));
             }
                 

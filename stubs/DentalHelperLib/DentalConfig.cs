@@ -27,8 +27,8 @@ namespace DentalConfig
     /// <summary>
     /// The application settings, reached as ConfigBase.ApplicationSettings and as
     /// DentalData.Config.ApplicationSettings. The defaults offer what the scan manager offers:
-    /// auto-connect, the scan options, every articulation option, the contact point step and a
-    /// multi-die plug-in.
+    /// auto-connect, the scan options, every articulation option, the contact point step, a
+    /// multi-die plug-in and the precise-STL mesh of both implant scanner kinds.
     /// </summary>
     public class ApplicationSettingsProviderCAD
     {
@@ -41,8 +41,8 @@ namespace DentalConfig
         public bool IsSingleInstanceModeActivated { get; set; }
         public bool DentalScannerForceTextureScan { get; set; }
         public bool DentalScanner_ShowAPIDebugMessages { get; set; }
-        public bool DentalScanner_StoreImplantPositionMarkerPreciseSTL { get; set; }
-        public bool DentalScanner_StoreImplantReferenceMarkerPreciseSTL { get; set; }
+        public bool DentalScanner_StoreImplantPositionMarkerPreciseSTL { get; set; } = true;
+        public bool DentalScanner_StoreImplantReferenceMarkerPreciseSTL { get; set; } = true;
         public bool? DentalScanner_WriteDebugOutput { get; set; } = false;
         public string DentalScanner_WriteDebugOutputDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "DentalCADScannerDebug");
         public int IgnoreButtonClickAfterClickForMilliseconds { get; set; } = 500;

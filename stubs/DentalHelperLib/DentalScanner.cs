@@ -348,13 +348,18 @@ namespace DentalScanner
         }
 
         /// <summary>
-        /// The cut data becomes the raw model that further scans add to.
+        /// The cut data becomes the raw models that further scans add to. The mesh handed in is
+        /// the first of the current raw models, which the editing step has cut in place; each of
+        /// them is copied, as the step's part and its meshes go away.
         /// </summary>
         public void ApplyCutToPointCloud(ViewerObject vo)
         {
-            ViewerObject cut = new ViewerObject(ViewerForScannerRendering);
-            cut.Vertices.AddRange(vo.Vertices);
-            CurrentRawModels = new List<ViewerObject> { cut };
+            CurrentRawModels = CurrentRawModels.Select(raw =>
+            {
+                ViewerObject cut = new ViewerObject(ViewerForScannerRendering);
+                cut.Vertices.AddRange(raw.Vertices);
+                return cut;
+            }).ToList();
         }
 
         public void SetSelectionByPolygon(List<PolygonSelectionGroup> selectionGroups)
