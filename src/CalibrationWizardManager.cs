@@ -293,7 +293,7 @@ namespace DentalCADScannerControls
 
         /// <summary>
         /// The order is camera adjustment, which appears only if the scanner supports it, then
-        /// calibration, then null. Each call advances CurrentStep.
+        /// calibration, then null, which marks the wizard finished. Each call advances CurrentStep.
         /// </summary>
         IScanStepControl GetNextControl()
         {
@@ -323,6 +323,7 @@ namespace DentalCADScannerControls
             }
             else
             {
+                CurrentStep = CalibrationWizardStep.Finished;
                 return null;
             }
         }

@@ -27,6 +27,8 @@ namespace DentalCADScannerControls
     {
         CameraMode _presetCameraMode;
         CameraMode _currCameraMode;
+        // Set by Apply, so a switch that finishes afterwards leaves Back and Next disabled.
+        bool _applied;
             
         private Dictionary<CameraMode, RadioButton> _cameraModeButtonMapping = new Dictionary<CameraMode, RadioButton>();
 
@@ -54,7 +56,7 @@ namespace DentalCADScannerControls
         /// </summary>
         public override void Launch()
         {
- 
+            _applied = false;
             WizardControlsHost.IsBackButtonEnabled = true;
             WizardControlsHost.IsNextButtonEnabled = true;
 
@@ -103,6 +105,7 @@ namespace DentalCADScannerControls
         /// </summary>
         public override void Apply()
         {
+            _applied = true;
             CleanUpAndRestore();
             WizardControlsHost.IsBackButtonEnabled = false;
             WizardControlsHost.IsNextButtonEnabled = false;
@@ -144,7 +147,7 @@ namespace DentalCADScannerControls
                 if (x < StartPoint.X)
                 {
                     double ww = (Scene.Width);
-                    rect = new Rect(x - StartPoint.X, y, ww, Scene.Height);
+                    rect = new Rect(0, y, ww, Scene.Height);
                 }
                 else
                 {
@@ -285,11 +288,14 @@ namespace DentalCADScannerControls
             catch (Exception ex)
             {
                 string text = ConfigBase.Translation.StringFormat("ScanManager.CameraAjustmentModeSwitchFailed", arg.cameraMode, ex.GetExceptionMessageIncludingInnerExceptions());
-                SolverenMessageBox.Show(text);
                 // When the switch fails, the previously selected button is checked again;
-                // _currCameraMode keeps its old value.
-                if (_cameraModeButtonMapping.ContainsKey(prevMode))
-                    _cameraModeButtonMapping[prevMode].IsChecked = true;
+                // _currCameraMode keeps its old value. Both run on the UI thread.
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    SolverenMessageBox.Show(text);
+                    if (_cameraModeButtonMapping.ContainsKey(prevMode))
+                        _cameraModeButtonMapping[prevMode].IsChecked = true;
+                }));
             }
             finally
             {
@@ -299,8 +305,11 @@ namespace DentalCADScannerControls
                     this.cameraModeContainer.Visibility = System.Windows.Visibility.Visible;
                     this.indicator.Visibility = Visibility.Collapsed;
                     this.indicator.Spin = false;
-                    WizardControlsHost.IsBackButtonEnabled = true;
-                    WizardControlsHost.IsNextButtonEnabled = true;
+                    if (!_applied)
+                    {
+                        WizardControlsHost.IsBackButtonEnabled = true;
+                        WizardControlsHost.IsNextButtonEnabled = true;
+                    }
                 }));
             }
            

@@ -563,10 +563,9 @@ namespace DentalCADScannerControls {
 
                 // 3.2: there may also be teeth ids are invalid )?!). -> this should remove only the worng one's.
 
-                var removedToothJobs = treatment.Teeth.Where(t => invalidToothIds.Contains(t.Number));
+                var removedToothJobs = treatment.Teeth.Where(t => invalidToothIds.Contains(t.Number)).ToList();
                 // Filtering starts from the die ids that the multi-die plugin rejects.
-                // removedToothJobs is a deferred query, so it is evaluated after RemoveAll and by
-                // then matches nothing from treatment.Teeth.
+                // removedToothJobs is taken before RemoveAll, so it holds the rejected tooth jobs.
                 treatment.Teeth.RemoveAll(t => invalidToothIds.Contains(t.Number));
 
 
@@ -687,6 +686,10 @@ namespace DentalCADScannerControls {
             } catch (DentalScannerPluginInvalidInstallationException ex) {
                 ErrorReporting.HandleException(new DentalScannerPluginInvalidInstallationException("Scanner plugin is invalid: " + this.ScannerName, ex), true);
                 errorMessage = ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex);
+                if (scanner != null) {
+                    scanner.Dispose();
+                    scanner = null;
+                }
             } catch (Exception ex) {
                 errorMessage = ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex);
                 if (scanner != null) {
@@ -840,7 +843,8 @@ namespace DentalCADScannerControls {
             switch (DentalConfig.MultiMessageBox.Show("ScanManager.ReallyAbortWizard", new String[] { "ScanManager.CancelAbortWizard", singleInstanceMode ? "ScanManager.GotoStandby" : "ScanManager.AbortWizard", "ScanManager.Close" })) {
                 case 1:
                     if (singleInstanceMode) {
-                        this.CloseProject(true);
+                        if (!this.CloseProject(true))
+                            return;
                         DentalConfig.TrayNotifier.Instance.HideApplicationToTray();
                         return;
                     }

@@ -200,11 +200,10 @@ namespace DentalCADScannerControls
 			if(isDisposing)
 				return;
 
-			// Must be read before wd is cleared. CreateMesh swallows exceptions and never sets
-			// e.Cancel, so the watchdog flag is what carries a user cancel.
+			// Must be read before ReleaseResource clears wd. CreateMesh swallows the scanner's
+			// exceptions and never sets e.Cancel, so the watchdog flag is what carries a user cancel.
 			bool verify = (e.Cancelled || (wd != null && wd.CancellationPending));
 			_progressTimer.Stop();
-			wd = null;
 
 			if (verify)
 			{
@@ -215,8 +214,11 @@ namespace DentalCADScannerControls
 			}
 
 			// meshedData stays null when meshing threw or produced an empty model. _lastError is
-			// null in the empty case and for user cancels.
-			if (meshedData == null)
+			// null in the empty case and for user cancels. An exception outside CreateModel's try
+			// arrives in e.Error and fails the step too.
+			if (e.Error != null)
+				_lastError = e.Error.GetExceptionMessageIncludingInnerExceptions();
+			if (meshedData == null || e.Error != null)
 			{
 				pbMeshProgress.Value = 0;
 				ReleaseResource();
@@ -340,13 +342,17 @@ namespace DentalCADScannerControls
 					isDisposing = true;
 					using (new HourGlassHolder())
 					{
-						if (this.worker != null && this.worker.IsBusy && !this.worker.CancellationPending)
+						if (this.worker != null && this.worker.IsBusy)
 						{
-							if (wd != null)
+							// A cancel already pending is waited for as well.
+							if (!this.worker.CancellationPending)
 							{
-								wd.CancelAsync();
+								if (wd != null)
+								{
+									wd.CancelAsync();
+								}
+								this.worker.CancelAsync();
 							}
-							this.worker.CancelAsync();
 							// Blocks the UI thread until the worker ends. It polls every 100 ms
 							// and pumps render events so the completion can run.
 							while (this.worker.IsBusy)

@@ -56,7 +56,7 @@ namespace DentalCADScannerControls
 			WizardControlsHost.IsBackButtonEnabled = true;
 			WizardControlsHost.IsNextButtonEnabled = true;
 			// The previous preview model is disposed before a new one is created. On failure the
-			// field is left null.
+			// new one is disposed and the field is left null.
 			if (_previewScanData != null)
 			{
 				_previewScanData.Dispose();
@@ -70,6 +70,7 @@ namespace DentalCADScannerControls
 			}
 			catch (Exception ex)
 			{
+				_previewScanData.Dispose();
 				_previewScanData = null;
 				this.OnScanStepFailed(ex);
 				return;

@@ -319,7 +319,10 @@ namespace DentalCADScannerControls
             switch (key)
             {
                 case ScannerKey.PauseResumeButton:
-                    DoPauseScan();
+                    if (Scanner.State == ScannerState.Working)
+                        DoPauseScan();
+                    else
+                        DoResumeScan();
                     break;
                 case ScannerKey.ScanButton:
                     // The scan button starts scanning when a scan is available or nothing has been

@@ -273,7 +273,7 @@ namespace DentalCADScannerControls
 			var group = _polygonSelectionInfo.GetCurrent();
 			if (group != null && group.Selections != null)
 			{
-				_currSelection = group.Selections;
+				_currSelection = new List<PolygonSelection>(group.Selections);
 			}
 		}
 		#endregion

@@ -485,7 +485,7 @@ namespace DentalCADScannerControls
                     if (cbArtiOptionForScanning.SelectedItem != comboItem)
                     {
                         cbArtiOptionForScanning.SelectedItem = comboItem;
-                        cbArtiOptionForScanning.ToolTip = comboItem.Tooltip;
+                        cbArtiOptionForScanning.ToolTip = comboItem?.Tooltip;
                     }
                 }
                 else
@@ -596,7 +596,7 @@ namespace DentalCADScannerControls
                 {
                     // It is skipped when scanning on an articulator platform with an articulator
                     // antagonist type.
-                    if (_articulationOption != ArticulationOption.ArticulatorWithPlatform || !_antaType.Value.IsArticulatorType())
+                    if (_articulationOption != ArticulationOption.ArticulatorWithPlatform || !(_antaType.HasValue && _antaType.Value.IsArticulatorType()))
                     {
                         if (cbScanLowerJawOnTransferPlate.ItemsSource == null)
                             SetupScanLowerJawOnTransferPlateOptions();
@@ -814,8 +814,9 @@ namespace DentalCADScannerControls
                 }
                 else
                 {
-                    // look for same single die types and same ho/hu
-                    esd = _scanDefinitionList.FirstOrDefault(e => e.ScanDataType == ScanDataType.Prep && e.OnlyLowerTeeth == lastSeenScanDef.OnlyLowerTeeth 
+                    // look for same single die types and same ho/hu, unless the exact match was found
+                    if (esd == null)
+                        esd = _scanDefinitionList.FirstOrDefault(e => e.ScanDataType == ScanDataType.Prep && e.OnlyLowerTeeth == lastSeenScanDef.OnlyLowerTeeth 
                                                                         && e.OnlyUpperTeeth == lastSeenScanDef.OnlyUpperTeeth && lastSeenScanDef.ToothNumber.Any(tooth => e.ToothNumber.Contains(tooth)) );
                     if (esd == null && DentalConfig.ConfigBase.ApplicationSettings.ScanManagerScanPrepOnMultiDieMixUpperWithLowerJawPreps)
                     {

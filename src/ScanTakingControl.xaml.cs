@@ -98,7 +98,7 @@ namespace DentalCADScannerControls
 					{
                         if (ConfigBase.ApplicationSettings.ScanManagerContactPointScanningStepEnabled && Scanner.IsContactPointScanningSupported && description.ScanType == ScanType.ContactPoint)
                         {
-                            _furtherScansRequiredBackup = description.FurtherScansRequiredInSameModel;
+                            _furtherScansRequiredBackup = ScanDefinition2Scan.FurtherScansRequiredInSameModel;
                             ScanDefinition2Scan.FurtherScansRequiredInSameModel = description.FurtherScansRequiredInSameModel;
                         }
                         started = Scanner.StartScan(description);

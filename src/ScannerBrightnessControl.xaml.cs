@@ -83,6 +83,7 @@ namespace DentalCADScannerControls
                 {
                     this.toggleButtonCameraOnOff.Visibility = _scanner.IsCameraPreviewAvailable ? Visibility.Visible : Visibility.Collapsed;
                     this.btnAutoBrightness.Visibility = _scanner.IsCameraPreviewAvailable && _scanner.IsAutomaticBrightnessAdjustmentSupported ? Visibility.Visible : Visibility.Collapsed;
+                    this.scannerBrightnessSlider.IsEnabled = true;
 
                     if (_scanner.IsCameraPreviewAvailable)
                     {
@@ -103,6 +104,7 @@ namespace DentalCADScannerControls
                 {
                     this.toggleButtonCameraOnOff.IsChecked = false;
                     this.toggleButtonCameraOnOff.Visibility = Visibility.Collapsed;
+                    this.btnAutoBrightness.Visibility = Visibility.Collapsed;
                     this.scannerBrightnessSlider.IsEnabled = false;
                 }
             }

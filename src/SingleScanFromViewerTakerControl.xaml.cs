@@ -121,15 +121,17 @@ using DentalGUIHelper;
                 // Tail will return the corresponding Cylinder-Datas:
                 List<ImplantReference> cylinderDatas = ImplantServices.TryGetCylinderDataFromScanDef(ScanDefinition2Scan, this.Scanner, this.CapturedScanParts.Tail);
 
-                foreach (ImplantReference cylinderData in cylinderDatas)
+                if (cylinderDatas != null)
                 {
-                    var helperObject = new ImplantPositionMarker(this.Scene, cylinderData, Color.Aqua);
-                    _helperObjects.Add(cylinderData, helperObject);
+                    foreach (ImplantReference cylinderData in cylinderDatas)
+                    {
+                        var helperObject = new ImplantPositionMarker(this.Scene, cylinderData, Color.Aqua);
+                        _helperObjects.Add(cylinderData, helperObject);
+                    }
                 }
 
                 this.scanAbutmentWarningContainer.Visibility = Visibility.Visible;
-                // A null result counts as zero scanned adapters. The foreach above it, however,
-                // has already enumerated the list.
+                // A null result counts as zero scanned adapters and adds no markers.
                 int numberOfScannedScanAdaptors = cylinderDatas == null ? 0 : cylinderDatas.Count;
                 // Example: 3 scanned adapters for a definition with 4 teeth shows the mismatch
                 // text with 3 and 4, and Next stays disabled until the counts match.

@@ -26,6 +26,7 @@ namespace DentalCADScannerControls.Model
     {
         None,
         CameraAjustment,
-        Calibration
+        Calibration,
+        Finished
     }
 }

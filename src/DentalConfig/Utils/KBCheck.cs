@@ -14,9 +14,10 @@ namespace DentalConfig.Utils
             if (id is null)
                 return false;
             
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_QuickFixEngineering");
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_QuickFixEngineering");
+            using ManagementObjectCollection results = searcher.Get();
 
-            foreach (ManagementObject obj in searcher.Get())
+            foreach (ManagementObject obj in results)
             {
                 if (id.Equals(obj["HotFixID"]))
                     return true;
