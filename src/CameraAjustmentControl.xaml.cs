@@ -241,7 +241,7 @@ namespace DentalCADScannerControls
             {
                 try
                 {
-                    finished = ThreadPool.QueueUserWorkItem(DoSetCameraMode, (Args)arg);
+                    finished = ThreadPool.QueueUserWorkItem(DoSetCameraMode, arg);
                 }
                 catch (Exception)
                 {

@@ -297,7 +297,6 @@ namespace DentalCADScannerControls {
         }
 
         public DentalCADScanWindow() {
-            var domain = AppDomain.CurrentDomain;
             this.InitializeComponent();
             // Without transparency, the rounded corners and margin are removed so no transparent
             // border area remains.
@@ -418,7 +417,7 @@ namespace DentalCADScannerControls {
                 if (trial_days_left < 0)
                     throw new DentalScannerPluginInvalidInstallationException("Scanner Plugin Trial Version Expired: " + this.ScannerName + " on " + trial_expire_date2.ToString());
                 string s = " - Scanner Trial Version, expires on " + trial_expire_date2.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " (" + trial_days_left.ToString() + " days)";
-                var currentWindow = System.Windows.Window.GetWindow(this)!;
+                var currentWindow = System.Windows.Window.GetWindow(this);
 
                 if (currentWindow != null)
                     currentWindow.Title += s;

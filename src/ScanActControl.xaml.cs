@@ -304,7 +304,7 @@ namespace DentalCADScannerControls
             // a 500 ms window and presses at 0, 300 and 700 ms, both 300 and 700 are ignored,
             // because 700 is only 400 ms after 300. The first press always passes, since the
             // elapsed time from DateTime.MinValue is huge.
-            if ((now - _lastClickTime).Ticks / TimeSpan.TicksPerMillisecond < (long)ConfigBase.ApplicationSettings.IgnoreButtonClickAfterClickForMilliseconds)
+            if ((now - _lastClickTime).Ticks / TimeSpan.TicksPerMillisecond < ConfigBase.ApplicationSettings.IgnoreButtonClickAfterClickForMilliseconds)
             {
                 _lastClickTime = now;
                 return;
